@@ -1,0 +1,18 @@
+using System.Globalization;
+
+namespace Torritix.SupportAssist.Client.Plugin.Registration.Extensions
+{
+    public static class CultureInfoExtensions
+    {
+        public static string ToLcid(this CultureInfo cultureInfo)
+        {
+            if (cultureInfo == null)
+                return string.Empty;
+
+            string lcid = "0000";
+            string decimalLcid = Convert.ToString(cultureInfo.LCID, 16);
+            lcid = lcid.Remove(lcid.Length - decimalLcid.Length, decimalLcid.Length);
+            return "0x" + lcid + decimalLcid;
+        }
+    }
+}

@@ -120,7 +120,7 @@ namespace Torritix.SupportAssist.Client.Plugin.Registration.Extensions
             return shippingDetailsDto;
         }
 
-        public static CustomerContact ToCustomerContact(this ContactDto contactDto, bool isPrimary, string registrationId, AddressDto address)
+        public static CustomerContact ToCustomerContact(this ContactDto contactDto, bool isPrimary, string registrationId, AddressDto address = null)
         {
             CustomerContact customerContact = new CustomerContact();
             if (contactDto != null)

@@ -1,5 +1,5 @@
 using Torritix.SupportAssist.Client.Plugin.Registration.Helpers;
-using static Torritix.SupportAssist.Client.Utilities.StateLogger;
+using Torritix.SupportAssist.Client.Utilities.StateLogger;
 
 namespace Torritix.SupportAssist.Client.Plugin.Registration.Helpers
 {

@@ -111,6 +111,7 @@ namespace Torritix.SupportAssist.Client.Utilities
             PropertyNameCaseInsensitive = true,
             Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
             Converters = { new JsonStringEnumConverter() },
+            DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
         };
 
         public static JsonSerializerOptions JsonSerializeEncoderOptions() => Options;

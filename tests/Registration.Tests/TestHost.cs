@@ -1,0 +1,56 @@
+using Microsoft.AspNetCore.Builder;
+using Torritix.SupportAssist.Client.Host;
+using Torritix.SupportAssist.Client.Plugin.Registration;
+
+namespace Registration.Tests
+{
+    /// <summary>The stand-in registration service, started once for the test run on the URL that endPoints.json names.</summary>
+    public sealed class ServerFixture : IDisposable
+    {
+        private readonly WebApplication _server = RegistrationServer.Create(RegistrationServer.DefaultUrl);
+
+        public ServerFixture() => _server.StartAsync().GetAwaiter().GetResult();
+
+        public void Dispose() => _server.StopAsync().GetAwaiter().GetResult();
+    }
+
+    [CollectionDefinition("host")]
+    public class HostCollection : ICollectionFixture<ServerFixture>;
+
+    /// <summary>The plug-in started as the example host starts it: state file, agent with the host stand-ins, OnStartPlugin.</summary>
+    public sealed class TestHost
+    {
+        public HostState State { get; }
+        public Agent Agent { get; }
+        public RegistrationManager Plugin { get; }
+
+        public TestHost(string stateFile, Action<HostState>? change = null, Func<HostState, Agent>? agent = null)
+        {
+            RegistrationDependencyResolver.GetInstance().ServiceProvider = null;
+            State = CentralDataStore.Load(Path.Combine(AppContext.BaseDirectory, stateFile));
+            change?.Invoke(State);
+            Agent = (agent ?? Agent.WithHostPlugins)(State);
+            Plugin = new RegistrationManager(Agent);
+            Plugin.OnStartPlugin();
+        }
+
+        public string? AppSetting(string name) => State.AppSettings.GetValueOrDefault(name);
+
+        /// <summary>What the plug-in logged while the action ran.</summary>
+        public static string Logs(Action action)
+        {
+            var original = Console.Error;
+            var writer = new StringWriter();
+            Console.SetError(writer);
+            try
+            {
+                action();
+            }
+            finally
+            {
+                Console.SetError(original);
+            }
+            return writer.ToString();
+        }
+    }
+}

@@ -3,6 +3,7 @@
 using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using Microsoft.Extensions.DependencyInjection;
 using Torritix.SupportAssist.Client.DomainModel;
 using Torritix.SupportAssist.Client.Utilities;
@@ -25,6 +26,10 @@ namespace Torritix.SupportAssist.Client.RestFramework
     public class RestClient : IRestClient
     {
         private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(30) };
+
+        // An error body is returned only when every member it holds is one of the answer type's (an ErrorCode, say).
+        private static readonly JsonSerializerOptions ErrorBodyOptions =
+            new(JsonSerializerOptionsUtility.JsonSerializeEncoderOptions()) { UnmappedMemberHandling = JsonUnmappedMemberHandling.Disallow };
 
         public T? GetResponse<T>(string url, Dictionary<string, string> headers, Dictionary<string, string> commonHeaders, out string errorCode) =>
             Send<T>(new HttpRequestMessage(HttpMethod.Get, url), headers, commonHeaders, out errorCode);
@@ -61,7 +66,8 @@ namespace Torritix.SupportAssist.Client.RestFramework
             errorCode = response.IsSuccessStatusCode ? string.Empty : ReadErrorCode(text) ?? ((int)response.StatusCode).ToString();
             try
             {
-                return string.IsNullOrWhiteSpace(text) ? default : JsonSerializer.Deserialize<T>(text, JsonSerializerOptionsUtility.JsonSerializeEncoderOptions());
+                return string.IsNullOrWhiteSpace(text) ? default
+                    : JsonSerializer.Deserialize<T>(text, response.IsSuccessStatusCode ? JsonSerializerOptionsUtility.JsonSerializeEncoderOptions() : ErrorBodyOptions);
             }
             catch (JsonException)
             {

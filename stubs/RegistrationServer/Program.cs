@@ -45,9 +45,9 @@ public static class RegistrationServer
                 return Error(400, "4003", "symKey or ntpValue header missing.");
             lock (registrations)
             {
-                if (ByTag(client.Device.ServiceTag) is { } old)
-                    registrations.Remove(old.Id);
-                var registration = new Registration { ServiceTag = client.Device.ServiceTag, Client = client };
+                var old = ByTag(client.Device.ServiceTag);
+                registrations.Remove(old?.Id ?? string.Empty);
+                var registration = new Registration { ServiceTag = client.Device.ServiceTag, Client = client, ConnectionString = old?.ConnectionString };
                 registrations[registration.Id] = registration;
                 return Answer(registration, client.EnableConnectivity);
             }

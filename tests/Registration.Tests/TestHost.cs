@@ -1,6 +1,10 @@
+using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
+using Torritix.SupportAssist.Client.AgentContracts;
+using Torritix.SupportAssist.Client.DomainModel;
 using Torritix.SupportAssist.Client.Host;
 using Torritix.SupportAssist.Client.Plugin.Registration;
+using Torritix.SupportAssist.Client.Utilities;
 
 namespace Registration.Tests
 {
@@ -35,6 +39,22 @@ namespace Registration.Tests
         }
 
         public string? AppSetting(string name) => State.AppSettings.GetValueOrDefault(name);
+
+        public NotificationManager Notifications => (NotificationManager)Agent.Plugin<INotificationManager>()!;
+
+        public bool HasJob(string name) => State.ScheduledJobs.ContainsKey(name);
+
+        /// <summary>What the stand-in service holds for the service tag (its /contacts answer), or null.</summary>
+        public static ClientDto? ServerRegistration(string serviceTag)
+        {
+            using var request = new HttpRequestMessage(HttpMethod.Get, RegistrationServer.DefaultUrl + "/contacts");
+            request.Headers.Add("DeviceID", serviceTag);
+            request.Headers.Add("accessToken", "test");
+            using var response = new HttpClient().Send(request);
+            return response.IsSuccessStatusCode
+                ? JsonSerializer.Deserialize<ClientDto>(response.Content.ReadAsStream(), JsonSerializerOptionsUtility.JsonSerializeEncoderOptions())
+                : null;
+        }
 
         /// <summary>What the plug-in logged while the action ran.</summary>
         public static string Logs(Action action)

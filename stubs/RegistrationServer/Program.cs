@@ -41,7 +41,7 @@ public static class RegistrationServer
             if (string.IsNullOrEmpty(client?.Device?.ServiceTag))
                 return Error(400, "4002", "Device.ServiceTag missing.");
             if (client.SubClientType == "COMMERCIAL"
-                && (!(Header(request, "symKey") is { Length: > 4 } symKey && symKey.StartsWith("SYM ")) || !long.TryParse(Header(request, "ntpValue"), out _)))
+                && (!(Header(request, "symKey") is { } symKey && symKey.StartsWith("SYM ") && !string.IsNullOrWhiteSpace(symKey[4..])) || !long.TryParse(Header(request, "ntpValue"), out _)))
                 return Error(400, "4003", "symKey or ntpValue header missing.");
             lock (registrations)
             {

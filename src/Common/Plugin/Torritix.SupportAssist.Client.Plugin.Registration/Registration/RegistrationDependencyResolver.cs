@@ -230,6 +230,9 @@ namespace Torritix.SupportAssist.Client.Plugin.Registration
                 IdentityChangeUrl =
                     encryptionDecryption.DecryptString(Configuration["SATDIdentityChangeUrl"],
                         registrationKeyProvider.GetAccessProviderKey()),
+                GetContactUrl =
+                    encryptionDecryption.DecryptString(Configuration["GetContactUrl"],
+                        registrationKeyProvider.GetAccessProviderKey()),
                 DeRegistrationUrl =
                     encryptionDecryption.DecryptString(Configuration["RegistrationRestUrl"],
                         registrationKeyProvider.GetAccessProviderKey())

@@ -3,15 +3,9 @@ namespace Torritix.SupportAssist.Client.DomainModel.Notification
 {
     public enum ENotificationName { WACOOBE }
 
-    public class BaseCommand
-    {
-        public string? Name { get; set; }
-    }
+    public class BaseCommand;
 
-    public class MessageResponse
-    {
-        public string? Message { get; set; }
-    }
+    public class MessageResponse;
 
     public class WacNotificationBehavior
     {

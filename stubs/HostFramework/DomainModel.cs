@@ -242,8 +242,6 @@ namespace Torritix.SupportAssist.Client.DomainModel
         public string? Notes { get; set; }
         public bool IsCommercial { get; set; }
         public DeviceDto? Device { get; set; }
-        public string? ErrorCode { get; set; }
-        public string? ErrorMessage { get; set; }
     }
 
     public class SecureDataRegistrationDto

@@ -1,8 +1,5 @@
 // Stand-in for the host's Torritix.Client.Framework.Common, written from the plug-in's calls.
 namespace Torritix.Client.Framework.Common
 {
-    public class EventManagerArgs : EventArgs
-    {
-        public string? EventName { get; set; }
-    }
+    public class EventManagerArgs : EventArgs;
 }

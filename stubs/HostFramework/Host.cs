@@ -110,7 +110,7 @@ namespace Torritix.SupportAssist.Client.Host
             {
                 try
                 {
-                    handler(this, new EventManagerArgs { EventName = eventName });
+                    handler(this, new EventManagerArgs());
                 }
                 catch (Exception ex)
                 {
@@ -123,7 +123,7 @@ namespace Torritix.SupportAssist.Client.Host
     /// <summary>Stand-in for the CentralDataStore plug-in: the state in memory; a Get of what was never saved is empty.</summary>
     public class CentralDataStore(HostState state) : ICentralDataStore
     {
-        public HostState State { get; } = state;
+        private HostState State { get; } = state;
 
         public static HostState Load(string path) =>
             JsonSerializer.Deserialize<HostState>(File.ReadAllText(path), JsonSerializerOptionsUtility.JsonSerializeEncoderOptions())!;

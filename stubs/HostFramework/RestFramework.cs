@@ -1,6 +1,5 @@
 // Stand-in for the host's Torritix.SupportAssist.Client.RestFramework, written from the plug-in's calls:
 // a REST client over real HTTP that reports the service's error code.
-using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -37,7 +36,7 @@ namespace Torritix.SupportAssist.Client.RestFramework
         public TResponse? PerformAction<TRequest, TResponse>(EHttpRestVerb verb, string url, Dictionary<string, string> headers, TRequest body,
             Dictionary<string, string> commonHeaders, out string errorCode)
         {
-            var request = new HttpRequestMessage(new HttpMethod(verb.ToString()), url)
+            var request = new HttpRequestMessage(new HttpMethod(verb.ToString().ToUpperInvariant()), url)
             {
                 Content = new StringContent(JsonSerializer.Serialize(body, JsonSerializerOptionsUtility.JsonSerializeEncoderOptions()), Encoding.UTF8, "application/json")
             };
@@ -50,7 +49,6 @@ namespace Torritix.SupportAssist.Client.RestFramework
             {
                 request.Headers.TryAddWithoutValidation(header.Key, header.Value);
             }
-            request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
             HttpResponseMessage response;
             string text;
             try

@@ -104,6 +104,7 @@ namespace Registration.Tests
 
             await host.Plugin.UpdateVersionAsync();
 
+            Assert.Equal((null, null), (host.State.Contacts, host.State.AccessToken));
             Assert.True(host.State.RegistrationDetails!.IsAnonymousRegistration);
             Assert.False(string.IsNullOrEmpty(host.State.RegistrationDetails.RegistrationId));
             Assert.True(host.HasJob("UploadVersionRetry"));

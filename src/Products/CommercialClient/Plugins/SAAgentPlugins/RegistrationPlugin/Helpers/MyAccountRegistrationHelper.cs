@@ -216,7 +216,7 @@ namespace Torritix.SupportAssist.Client.Plugin.Registration.Helpers
 
             ClientDto clientresponse = UpdateContacts(customerToUpdateVersion, registrationDetails, deviceDetails, currentUserAccessToken, isAnonymousToActualUpdate, isForce: false, out errorCode);
 
-            if (clientresponse is not null)
+            if (clientresponse is not null && string.IsNullOrEmpty(errorCode))
             {
                 _logger.Info("Received response from server for update contacts");
                 var connectionString = clientresponse.Device?.Provisioning?.ConnectionString;

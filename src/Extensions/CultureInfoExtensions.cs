@@ -11,7 +11,7 @@ namespace Torritix.SupportAssist.Client.Plugin.Registration.Extensions
 
             string lcid = "0000";
             string decimalLcid = Convert.ToString(cultureInfo.LCID, 16);
-            lcid = lcid.Remove(lcid.Length - decimalLcid.Length, decimalLcid.Length);
+            lcid = lcid.Remove(Math.Max(0, lcid.Length - decimalLcid.Length));
             return "0x" + lcid + decimalLcid;
         }
     }

@@ -638,7 +638,7 @@ namespace Torritix.SupportAssist.Client.Plugin.Registration
 
             catch (Exception ex)
             {
-                _logger.Error(string.Format("Error while fetching pass-code." + ex.Message.ToString()));
+                _logger.Error("Error while fetching pass-code." + ex.Message.ToString());
                 return null;
             }
         }
@@ -802,11 +802,16 @@ namespace Torritix.SupportAssist.Client.Plugin.Registration
                     return;
                 }
                 RegisterRequest registrationRequest = new RegisterRequest() { PrimaryContact = new CustomerContact() };
-                RegisterAsync(registrationRequest);
+                _isRegistrationInProgress = true;
+                RegisterAsync(registrationRequest).GetAwaiter().GetResult();
             }
             catch (Exception ex)
             {
                 _logger.Error($"Error occurred during event {EScheduleEventName.RegistrationRetry} : {ex.Message}");
+            }
+            finally
+            {
+                _isRegistrationInProgress = false;
             }
         }
 
@@ -918,8 +923,8 @@ namespace Torritix.SupportAssist.Client.Plugin.Registration
                 else
                 {
                     NotificationManager.DeleteNotificationAsync(ENotificationName.WACOOBE, "").ConfigureAwait(false).GetAwaiter().GetResult();
-                    NotificationManager.DeleteNotificationAndTakeOverAsync(wacNotificationBehavior?.NotificationTypeId);
-                    Scheduler.UnRegisterAsync(EScheulerJobEventName.NotificationTriggerOOBEweekly.ToString());
+                    NotificationManager.DeleteNotificationAndTakeOverAsync(wacNotificationBehavior?.NotificationTypeId).ConfigureAwait(false).GetAwaiter().GetResult();
+                    Scheduler.UnRegisterAsync(EScheulerJobEventName.NotificationTriggerOOBEweekly.ToString()).ConfigureAwait(false).GetAwaiter().GetResult();
                 }
             }
         }

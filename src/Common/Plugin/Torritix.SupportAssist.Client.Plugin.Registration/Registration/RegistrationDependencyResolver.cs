@@ -48,7 +48,10 @@ namespace Torritix.SupportAssist.Client.Plugin.Registration
             {
                 lock (_syncObject)
                 {
-                    _resolver = new RegistrationDependencyResolver();
+                    if (_resolver == null)
+                    {
+                        _resolver = new RegistrationDependencyResolver();
+                    }
                 }
             }
             return _resolver;

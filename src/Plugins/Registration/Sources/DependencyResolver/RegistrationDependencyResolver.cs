@@ -54,6 +54,7 @@ namespace Torritix.SupportAssist.Client.Plugin.Registration
                 {
                     ServiceCollection services = new ServiceCollection();
                     services.TryAddSingleton(agent);
+                    services.TryAddSingleton<IPluginResolver, PluginResolver>();
                     services.TryAddSingleton(p => p.GetRequiredService<IPluginResolver>().GetInternalPlugin(agent, typeof(IRegistrationUrlRegistry)) as IRegistrationUrlRegistry ?? new RegistrationUrlRegistry());
 
                     services.TryAddSingleton<ICertificateUtility, CertificateUtility>();

@@ -112,10 +112,10 @@ namespace Torritix.SupportAssist.Client.Plugin.Registration.Helpers
 
             var errorLookUp = new HashSet<string>(StringComparer.InvariantCultureIgnoreCase)
             {
-                "8100",
-                "8300",
-                "8200",
-                "8101"
+                RegistrationErrorCode.TpmInvalidSignature,
+                RegistrationErrorCode.TpmSignParameterMissing,
+                RegistrationErrorCode.TpmDataEncryptionFailure,
+                RegistrationErrorCode.TpmSignVerificationFailure
             };
 
             return errorLookUp.Contains(errorCode);
@@ -128,8 +128,8 @@ namespace Torritix.SupportAssist.Client.Plugin.Registration.Helpers
         {
             var errorLookUp = new HashSet<string>(StringComparer.InvariantCultureIgnoreCase)
             {
-                "8100",
-                "8200"
+                RegistrationErrorCode.TpmInvalidSignature,
+                RegistrationErrorCode.TpmDataEncryptionFailure
             };
             if (errorLookUp.Contains(errorCode))
             {

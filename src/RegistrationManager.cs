@@ -580,12 +580,11 @@ namespace Torritix.SupportAssist.Client.Plugin.Registration
             {
                 _logger.Info("Get Torritix Connect Pass-code.");
 
-                TorritixConnectDetails dcResponse = null;
-                string accessTokenUrl = _registrationUrlRegistry.TorritixConnectUrl;
-                if (!_certificateUtility.ValidateDomain(accessTokenUrl))
+                TorritixConnectDetails torritixConnectDetails = null;
+                if (!_certificateUtility.ValidateDomain(_registrationUrlRegistry.TorritixConnectUrl))
                 {
                     _logger.Debug("GetTorritixConnectPasscodeAsync: Invalid Domain URL");
-                    return dcResponse;
+                    return torritixConnectDetails;
                 }
 
                 DeviceDetails deviceDetails = await CentralDataStore.GetDeviceDetailsAsync();
@@ -594,27 +593,27 @@ namespace Torritix.SupportAssist.Client.Plugin.Registration
 
                 if (response != null)
                 {
-                    dcResponse = response.ToTorritixConnectDetails();
+                    torritixConnectDetails = response.ToTorritixConnectDetails();
 
-                    if (!string.IsNullOrEmpty(dcResponse.Passcode))
+                    if (!string.IsNullOrEmpty(torritixConnectDetails.Passcode))
                     {
                         TorritixConnectDetails passcodeDetails = new()
                         {
-                            Passcode = dcResponse.Passcode,
+                            Passcode = torritixConnectDetails.Passcode,
                             TorritixConnectStatus = true,
                             TorritixConnectTimeStamp = DateTime.Now,
-                            Type = dcResponse.Type
+                            Type = torritixConnectDetails.Type
                         };
                         await CentralDataStore.SaveTorritixConnectDetailsAsync(passcodeDetails);
-                        _logger.Info($"Pass-code received. Checking for SATC status :{dcResponse.SATCStatus}");
-                        return dcResponse;
+                        _logger.Info($"Pass-code received. Checking for SATC status :{torritixConnectDetails.SATCStatus}");
+                        return torritixConnectDetails;
                     }
                     else
                     {
-                        if (!dcResponse.SATCStatus)
+                        if (!torritixConnectDetails.SATCStatus)
                         {
                             _logger.Debug($"Pass-code not available checking for SATCStatus.");
-                            if (dcResponse.OpenCaseStatus)
+                            if (torritixConnectDetails.OpenCaseStatus)
                             {
                                 _logger.Debug($"Checking for OpenCase");
                                 TorritixConnectDetails passcodeDetails = new()
@@ -623,22 +622,22 @@ namespace Torritix.SupportAssist.Client.Plugin.Registration
                                     TorritixConnectTimeStamp = DateTime.Now
                                 };
                                 await CentralDataStore.SaveTorritixConnectDetailsAsync(passcodeDetails);
-                                return dcResponse;
+                                return torritixConnectDetails;
                             }
                             else
                             {
-                                _logger.Debug($"SATC is down and open case : {dcResponse.OpenCaseStatus}");
+                                _logger.Debug($"SATC is down and open case : {torritixConnectDetails.OpenCaseStatus}");
                             }
                         }
                     }
                 }
 
-                return dcResponse;
+                return torritixConnectDetails;
             }
 
             catch (Exception ex)
             {
-                _logger.Error("Error while fetching pass-code." + ex.Message.ToString());
+                _logger.Error("Error while fetching pass-code." + ex.Message);
                 return null;
             }
         }
@@ -912,11 +911,11 @@ namespace Torritix.SupportAssist.Client.Plugin.Registration
         {
             var wacNotificationBehavior = NotificationManager.GetWacNotificationDetailsAsync(ENotificationName.WACOOBE).ConfigureAwait(false).GetAwaiter().GetResult();
             var assetInfo = CentralDataStore.GetAssetDetailsAsync().ConfigureAwait(false).GetAwaiter().GetResult();
-            var isConceirgeSupported = PolicyProcessor.GetFeatureStateAsync(EFeatureName.ConciergePendingUpdate).ConfigureAwait(false).GetAwaiter().GetResult();
+            var isConciergeSupported = PolicyProcessor.GetFeatureStateAsync(EFeatureName.ConciergePendingUpdate).ConfigureAwait(false).GetAwaiter().GetResult();
             // Processing OOBE if retails tag is true and user has not registered yet
             if (assetInfo.RetailInfo.RetailTag)
             {
-                if (!assetInfo.RetailInfo.RetailTagRegistration && isConceirgeSupported)
+                if (!assetInfo.RetailInfo.RetailTagRegistration && isConciergeSupported)
                 {
                     NotificationManager.ProcessNotificationAsync(ENotificationName.WACOOBE, "").ConfigureAwait(false).GetAwaiter().GetResult();
                 }
@@ -944,7 +943,7 @@ namespace Torritix.SupportAssist.Client.Plugin.Registration
                     PrimaryTriggerCondition = PrimaryTriggerCondition.Unscheduled,
                     TimeIntervalInMinutes = 1440,
                 };
-                Scheduler.RegisterOrUpdateAsync(schedulerConfiguration, EScheulerJobEventName.DeviceAssetService.ToString(), (decimal)0.0, false).ConfigureAwait(false).GetAwaiter().GetResult();
+                Scheduler.RegisterOrUpdateAsync(schedulerConfiguration, EScheulerJobEventName.DeviceAssetService.ToString(), 0, false).ConfigureAwait(false).GetAwaiter().GetResult();
                 CentralDataStore.SaveAppSettingValueAsync(EAppSetting.GetAssetRetryCount, (retryCountInt + 1).ToString()).ConfigureAwait(false).GetAwaiter().GetResult();
             }
         }
@@ -963,8 +962,8 @@ namespace Torritix.SupportAssist.Client.Plugin.Registration
             else
             {
                 // Need to check for all the devices.
-                bool NotTruFoundAllDevice = assetDetails.TrueForAll((AssetDetails x) => x.RetailInfo.RetailTag && !x.RetailInfo.RetailTagRegistration && string.IsNullOrEmpty(CentralDataStore.GetAppSettingsValueAsync(EAppSetting.OOBEFirstNotificationTime).ConfigureAwait(false).GetAwaiter().GetResult()));
-                if (NotTruFoundAllDevice)
+                bool isOOBENotificationRequired = assetDetails.TrueForAll((AssetDetails x) => x.RetailInfo.RetailTag && !x.RetailInfo.RetailTagRegistration && string.IsNullOrEmpty(CentralDataStore.GetAppSettingsValueAsync(EAppSetting.OOBEFirstNotificationTime).ConfigureAwait(false).GetAwaiter().GetResult()));
+                if (isOOBENotificationRequired)
                 {
                     // registering for OOBE Events
                     SchedulerConfiguration schedulerConfiguration = new()
@@ -973,7 +972,7 @@ namespace Torritix.SupportAssist.Client.Plugin.Registration
                         TimeIntervalInMinutes = 60,
                     };
 
-                    Scheduler.RegisterOrUpdateAsync(schedulerConfiguration, EScheulerJobEventName.NotificationTriggerOOBE1hr.ToString(), (decimal)0.0, false).ConfigureAwait(false).GetAwaiter().GetResult();
+                    Scheduler.RegisterOrUpdateAsync(schedulerConfiguration, EScheulerJobEventName.NotificationTriggerOOBE1hr.ToString(), 0, false).ConfigureAwait(false).GetAwaiter().GetResult();
                     Agent.RegisterForEvent(EScheulerJobEventName.NotificationTriggerOOBE1hr.ToString(), ProcessOOBEOneHourjob);
 
                     CentralDataStore.SaveAppSettingValueAsync(EAppSetting.OOBEFirstNotificationTime, DateTime.Now.ToUnixTimeStamp().ToString()).ConfigureAwait(false).GetAwaiter().GetResult();
@@ -983,7 +982,7 @@ namespace Torritix.SupportAssist.Client.Plugin.Registration
                         PrimaryTriggerCondition = PrimaryTriggerCondition.OnBoot,
                         TimeIntervalInMinutes = 10080,
                     };
-                    Scheduler.RegisterOrUpdateAsync(schedulerConfiguration, EScheulerJobEventName.NotificationTriggerOOBEweekly.ToString(), (decimal)0.0, false).ConfigureAwait(false).GetAwaiter().GetResult();
+                    Scheduler.RegisterOrUpdateAsync(schedulerConfiguration, EScheulerJobEventName.NotificationTriggerOOBEweekly.ToString(), 0, false).ConfigureAwait(false).GetAwaiter().GetResult();
                     Agent.RegisterForEvent(EScheulerJobEventName.NotificationTriggerOOBEweekly.ToString(), ProcessOOBEWeeklyjob);
                 }
             }

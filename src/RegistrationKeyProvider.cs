@@ -148,8 +148,7 @@ namespace Torritix.SupportAssist.Client.Plugin.Registration
         /// <returns></returns>
         public string GetTorritixConnectETorritixApiKey(string environmentType)
         {
-            var disconnectedNetworkEnvironment = EnumUtility<EEnvironmentType>.Parse(environmentType);
-            switch (disconnectedNetworkEnvironment)
+            switch (EnumUtility<EEnvironmentType>.Parse(environmentType))
             {
                 case EEnvironmentType.Uat:
                     return TorritixServerAccessProvider.Instance.UATTorritixConnectEApiKey;
@@ -170,8 +169,7 @@ namespace Torritix.SupportAssist.Client.Plugin.Registration
         /// <returns></returns>
         public string GetSatdGatewayApiKey(string environmentType)
         {
-            var disconnectedNetworkEnvironment = EnumUtility<EEnvironmentType>.Parse(environmentType);
-            switch (disconnectedNetworkEnvironment)
+            switch (EnumUtility<EEnvironmentType>.Parse(environmentType))
             {
                 case EEnvironmentType.Uat:
                     return TorritixServerAccessProvider.Instance.UATSatdTorritixGatewayEApiKey;

@@ -10,9 +10,9 @@ namespace Torritix.SupportAssist.Client.Plugin.Registration.Extensions
                 return string.Empty;
 
             string lcid = "0000";
-            string decimalLcid = Convert.ToString(cultureInfo.LCID, 16);
-            lcid = lcid.Remove(Math.Max(0, lcid.Length - decimalLcid.Length));
-            return "0x" + lcid + decimalLcid;
+            string hexLcid = Convert.ToString(cultureInfo.LCID, 16);
+            lcid = lcid.Remove(Math.Max(0, lcid.Length - hexLcid.Length));
+            return "0x" + lcid + hexLcid;
         }
     }
 }

@@ -4,25 +4,25 @@ namespace Torritix.SupportAssist.Client.Plugin.Registration.Extensions
 {
     public static class TorritixConnectResponseExtensions
     {
-        public static TorritixConnectDetails ToTorritixConnectDetails(this TorritixConnectResponse dcResponse)
+        public static TorritixConnectDetails ToTorritixConnectDetails(this TorritixConnectResponse torritixConnectResponse)
         {
-            TorritixConnectDetails dcDetails = new TorritixConnectDetails();
-            if (dcResponse != null)
+            TorritixConnectDetails torritixConnectDetails = new TorritixConnectDetails();
+            if (torritixConnectResponse != null)
             {
-                dcDetails.Passcode = dcResponse.Passcode;
-                if (string.IsNullOrEmpty(dcResponse.SatcStatus))
+                torritixConnectDetails.Passcode = torritixConnectResponse.Passcode;
+                if (string.IsNullOrEmpty(torritixConnectResponse.SatcStatus))
                 {
-                    dcDetails.SATCStatus = true;
+                    torritixConnectDetails.SATCStatus = true;
                 }
 
-                if (string.IsNullOrEmpty(dcResponse.OpenSR))
+                if (string.IsNullOrEmpty(torritixConnectResponse.OpenSR))
                 {
-                    dcDetails.OpenCaseStatus = true;
+                    torritixConnectDetails.OpenCaseStatus = true;
                 }
-                dcDetails.Type = dcResponse.Type;
-                dcDetails.TorritixConnectTimeStamp = DateTime.Now;
+                torritixConnectDetails.Type = torritixConnectResponse.Type;
+                torritixConnectDetails.TorritixConnectTimeStamp = DateTime.Now;
             }
-            return dcDetails;
+            return torritixConnectDetails;
         }
     }
 }

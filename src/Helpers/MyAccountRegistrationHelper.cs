@@ -204,15 +204,15 @@ namespace Torritix.SupportAssist.Client.Plugin.Registration.Helpers
                 CountryISO = deviceDetails.Country
             };
 
-            bool isAnonymousRegistration = true;
+            bool hasPrimaryContact = true;
             if (customerToUpdateVersion.PrimaryContact is null)
             {
                 customerToUpdateVersion.PrimaryContact = GetAnonymousContact();
-                isAnonymousRegistration = false;
+                hasPrimaryContact = false;
             }
 
             RegisterResponse registrationDetails = CentralDataStore.GetRegistrationDetailsAsync().GetAsyncResult();
-            bool isAnonymousToActualUpdate = (registrationDetails.IsAnonymousRegistration) && isAnonymousRegistration;
+            bool isAnonymousToActualUpdate = (registrationDetails.IsAnonymousRegistration) && hasPrimaryContact;
 
             ClientDto clientresponse = UpdateContacts(customerToUpdateVersion, registrationDetails, deviceDetails, currentUserAccessToken, isAnonymousToActualUpdate, isForce: false, out errorCode);
 
@@ -225,7 +225,7 @@ namespace Torritix.SupportAssist.Client.Plugin.Registration.Helpers
                     ConnectionString = string.IsNullOrEmpty(connectionString) ? registrationDetails.ConnectionString : connectionString,
                     RegistrationId = clientresponse.RegistrationId,
                     IsSuccess = true,
-                    IsAnonymousRegistration = !isAnonymousRegistration
+                    IsAnonymousRegistration = !hasPrimaryContact
                 };
                 CentralDataStore.SaveRegistrationDetailsAsync(registerInfo).ConfigureAwait(false).GetAwaiter().GetResult();
             }
@@ -259,15 +259,13 @@ namespace Torritix.SupportAssist.Client.Plugin.Registration.Helpers
         private ClientDto GetClientRequest(CustomerContact primaryContact, CustomerContact secondaryContact, DeviceDetails deviceDetails,
             string accessToken)
         {
-            string RegistrationId = string.Empty;
             InstallDetails installDetail = CentralDataStore.GetInstallDetailsAsync().GetAsyncResult();
-            string subClientType = "CONSUMER";
             RegisterResponse registrationResponse = CentralDataStore.GetRegistrationDetailsAsync().GetAsyncResult();
             ClientDto clientDto = new ClientDto
             {
-                RegistrationId = RegistrationId,
+                RegistrationId = string.Empty,
                 Type = "SAAGENT",
-                SubClientType = subClientType,
+                SubClientType = "CONSUMER",
                 Hostname = deviceDetails.DeviceName,
                 IpAddress = NetworkUtility.GetIpAddress(),
                 Version = installDetail.Version,
@@ -363,8 +361,8 @@ namespace Torritix.SupportAssist.Client.Plugin.Registration.Helpers
                 registrationDataCollection.Add("DeviceLocation", localeInHex);
                 registrationDataCollection.Add("SourceType", GetSourceType());
 
-                var currentDeviceDetails = CentralDataStore.GetInstallDetailsAsync().ConfigureAwait(false).GetAwaiter().GetResult();
-                string buildVersion = currentDeviceDetails?.Build;
+                var installDetails = CentralDataStore.GetInstallDetailsAsync().ConfigureAwait(false).GetAwaiter().GetResult();
+                string buildVersion = installDetails?.Build;
                 string eApiKey = _registrationKeyProvider.GetRegistrationEapiKey(buildVersion);
                 registrationDataCollection.Add("AuthToken", eApiKey);
                 if (isTpmRegistrationDone)
@@ -394,9 +392,9 @@ namespace Torritix.SupportAssist.Client.Plugin.Registration.Helpers
                 SubscribeToEmail = false
             };
         }
-        private static EHttpRestVerb GetHttpRestVerb(bool isAnonmyousToActualUpdate)
+        private static EHttpRestVerb GetHttpRestVerb(bool isAnonymousToActualUpdate)
         {
-            return isAnonmyousToActualUpdate ? EHttpRestVerb.Post : EHttpRestVerb.Put;
+            return isAnonymousToActualUpdate ? EHttpRestVerb.Post : EHttpRestVerb.Put;
         }
 
         /// <summary>

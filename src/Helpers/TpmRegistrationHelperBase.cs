@@ -51,15 +51,15 @@ namespace Torritix.SupportAssist.Client.Plugin.Registration.Helpers
         protected ClientDto? GetTpmRegistrationResponse(bool isTpmSigned, EHttpRestVerb restVerb, Dictionary<string, string> requestHeaders, ClientDto requestBodyDto, out string errorCode)
         {
             var isForce = restVerb == EHttpRestVerb.PUT;
-            var filesDetails = CentralDataStore!.GetInstallDetailsAsync().ConfigureAwait(false).GetAwaiter().GetResult();
-            var serviceDetails = CentralDataStore?.GetDeviceDetailsAsync().ConfigureAwait(false).GetAwaiter().GetResult();
+            var installDetails = CentralDataStore!.GetInstallDetailsAsync().ConfigureAwait(false).GetAwaiter().GetResult();
+            var deviceDetails = CentralDataStore?.GetDeviceDetailsAsync().ConfigureAwait(false).GetAwaiter().GetResult();
             var subClientType = CentralDataStore!.GetSubClientTypeAsync().GetAsyncResult();
 
             Dictionary<string, string> clientHeaders = new Dictionary<string, string>
             {
-                { "ClientVersion", filesDetails?.Version},
+                { "ClientVersion", installDetails?.Version},
                 { "SubClientType", subClientType.ToString() },
-                { "DeviceID", serviceDetails?.ServiceTag}
+                { "DeviceID", deviceDetails?.ServiceTag}
             };
 
             ClientDto? response = _restClient.PerformAction<ClientDto, ClientDto>(restVerb, _registrationUrlRegistry.AssetRegistrationUrl, requestHeaders, requestBodyDto, clientHeaders, out errorCode);
@@ -271,12 +271,12 @@ namespace Torritix.SupportAssist.Client.Plugin.Registration.Helpers
                 this._logger.Error("Failed to get request body for De-Registration");
                 return null;
             }
-            var filesDetails = CentralDataStore?.GetInstallDetailsAsync().ConfigureAwait(false).GetAwaiter().GetResult();
+            var installDetails = CentralDataStore?.GetInstallDetailsAsync().ConfigureAwait(false).GetAwaiter().GetResult();
             var subClientType = CentralDataStore!.GetSubClientTypeAsync().GetAsyncResult();
 
             Dictionary<string, string> clientHeaders = new Dictionary<string, string>
             {
-                { "ClientVersion", filesDetails?.Version},
+                { "ClientVersion", installDetails?.Version},
                 { "SubClientType", subClientType.ToString() },
                 { "DeviceID", deviceDetails?.ServiceTag}
             };

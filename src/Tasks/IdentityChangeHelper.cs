@@ -131,8 +131,8 @@ namespace Torritix.SupportAssist.Client.Plugin.Registration.Tasks
 
             //3) Validate the identity change domain
             _logger.Info("Generating new RSA XML Key Pair for Key Exchange.");
-            var identityChange = _urlRegistry.IdentityChangeUrl;
-            if (!_certificateUtility.ValidateDomain(identityChange))
+            var identityChangeUrl = _urlRegistry.IdentityChangeUrl;
+            if (!_certificateUtility.ValidateDomain(identityChangeUrl))
             {
                 _registrationUtility.LogRegistryInfo(RegistrationConstants.InvalidDomain);
                 _logger.Error("Invalid Domain for Identity Change.");
@@ -172,7 +172,7 @@ namespace Torritix.SupportAssist.Client.Plugin.Registration.Tasks
             var response = await RetryPolicyManager.ExecuteAsync<IdentityChangeDto>(() =>
             {
                 _logger.Info(">>Identity Change | KeyExchange | REST.");
-                return _restClient.PerformAction<IdentityChangeDto, IdentityChangeDto>(EHttpRestVerb.Put, identityChange, headers, body, commonReqHeaders, out errorCode);
+                return _restClient.PerformAction<IdentityChangeDto, IdentityChangeDto>(EHttpRestVerb.Put, identityChangeUrl, headers, body, commonReqHeaders, out errorCode);
             },
             retryOptions =>
             {

@@ -111,8 +111,8 @@ namespace Torritix.SupportAssist.Client.Plugin.Registration.Tasks
                     return null;
                 }
 
-                var contentTypeParams = GetRegistrationRequestHeaders(isTpmRegistrationDone, out var isTpmSignSuccess);
-                if (contentTypeParams.Count == 0)
+                var requestHeaders = GetRegistrationRequestHeaders(isTpmRegistrationDone, out var isTpmSignSuccess);
+                if (requestHeaders.Count == 0)
                 {
                     _logger.Error($"Failed to get New Registration request headers.");
                     return null;
@@ -122,7 +122,7 @@ namespace Torritix.SupportAssist.Client.Plugin.Registration.Tasks
                 {
                     _isNewRegistrationInProgress = true;
                 }
-                var registerResponse = GetTpmRegistrationResponse(isTpmSignSuccess, EHttpRestVerb.POST, contentTypeParams, registerDto, out var errorCode);
+                var registerResponse = GetTpmRegistrationResponse(isTpmSignSuccess, EHttpRestVerb.POST, requestHeaders, registerDto, out var errorCode);
 
                 if (registerResponse != null && string.IsNullOrEmpty(errorCode))
                 {
@@ -157,13 +157,13 @@ namespace Torritix.SupportAssist.Client.Plugin.Registration.Tasks
         /// </summary>
         protected override Dictionary<string, string> GetRegistrationRequestHeaders(bool isTpmRegistrationDone, out bool isTpmSignSuccess)
         {
-            var contentTypeParams = new Dictionary<string, string>();
+            var requestHeaders = new Dictionary<string, string>();
             isTpmSignSuccess = false;
 
             if (isTpmRegistrationDone)
             {
                 var serviceTag = CentralDataStore.GetDeviceDetailsAsync().GetAsyncResult()?.ServiceTag;
-                isTpmSignSuccess = PopulateTpmHeaders(serviceTag, contentTypeParams);
+                isTpmSignSuccess = PopulateTpmHeaders(serviceTag, requestHeaders);
             }
 
             // get the server time using NTP                                
@@ -175,26 +175,26 @@ namespace Torritix.SupportAssist.Client.Plugin.Registration.Tasks
                 return new Dictionary<string, string>();
             }
 
-            contentTypeParams.Add("ntpValue", ntpServerTime.ToString());
+            requestHeaders.Add("ntpValue", ntpServerTime.ToString());
 
             // populate the source type
-            contentTypeParams.Add("SourceType", GetSourceType());
+            requestHeaders.Add("SourceType", GetSourceType());
 
             // populate the symkey
             var symmetricKey = CentralDataStore.GetDeploymentDetailsAsync(EAppSetting.SymmetricKey).GetAsyncResult() ;
-            contentTypeParams.Add("symKey", "SYM " + symmetricKey);
+            requestHeaders.Add("symKey", "SYM " + symmetricKey);
 
             // Populate the device location
             var userRegion = CultureInfo.CurrentCulture;
             var deviceLocation = userRegion.ToLcid();
-            contentTypeParams.Add("DeviceLocation", deviceLocation);
+            requestHeaders.Add("DeviceLocation", deviceLocation);
 
             // Populating Build Number in AuthToken Header
             string build = CentralDataStore.GetInstallDetailsAsync().GetAsyncResult().Build;
             string authToken = _registrationKeyProvider.GetSasGatewayApiKey(build);
-            contentTypeParams.Add("AuthToken", authToken);
+            requestHeaders.Add("AuthToken", authToken);
 
-            return contentTypeParams;
+            return requestHeaders;
         }
 
         /// <summary>

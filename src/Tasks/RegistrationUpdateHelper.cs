@@ -71,8 +71,8 @@ namespace Torritix.SupportAssist.Client.Plugin.Registration.Tasks
                 }
 
                 // Header params
-                var contentTypeParams = GetRegistrationRequestHeaders(isTpmRegistrationDone, out var isTpmSignSuccess);
-                if (contentTypeParams.Count == 0)
+                var requestHeaders = GetRegistrationRequestHeaders(isTpmRegistrationDone, out var isTpmSignSuccess);
+                if (requestHeaders.Count == 0)
                 {
                     _logger.Error($"Failed to get request headers.");
                     return null;
@@ -87,7 +87,7 @@ namespace Torritix.SupportAssist.Client.Plugin.Registration.Tasks
                 }
 
                 _logger.Info($">>Registration Update | REST.");
-                var registerResponse = GetTpmRegistrationResponse(isTpmSignSuccess, EHttpRestVerb.PATCH, contentTypeParams, registerUpdateDto, out errorCode);
+                var registerResponse = GetTpmRegistrationResponse(isTpmSignSuccess, EHttpRestVerb.PATCH, requestHeaders, registerUpdateDto, out errorCode);
                 _logger.Info($"<<Registration Update | REST.");
 
                 if (registerResponse == null || !string.IsNullOrEmpty(errorCode))
@@ -174,8 +174,7 @@ namespace Torritix.SupportAssist.Client.Plugin.Registration.Tasks
                 _logger.Error("Registration Details are not found.");
                 return null;
             }
-            string regId = registrationDetails.RegistrationId;
-            registerUpdateRequest.RegistrationId = regId;
+            registerUpdateRequest.RegistrationId = registrationDetails.RegistrationId;
 
             if (string.IsNullOrEmpty(registrationDetails.ConnectionString))
             {
@@ -193,13 +192,13 @@ namespace Torritix.SupportAssist.Client.Plugin.Registration.Tasks
         /// </summary>
         protected override Dictionary<string, string> GetRegistrationRequestHeaders(bool isTpmRegistrationDone, out bool isTpmSignSuccess)
         {
-            var contentTypeParams = new Dictionary<string, string>();
+            var requestHeaders = new Dictionary<string, string>();
             isTpmSignSuccess = false;
 
             if (isTpmRegistrationDone)
             {
                 var serviceTag = CentralDataStore.GetDeviceDetailsAsync().GetAsyncResult()?.ServiceTag;
-                isTpmSignSuccess = PopulateTpmHeaders(serviceTag, contentTypeParams);
+                isTpmSignSuccess = PopulateTpmHeaders(serviceTag, requestHeaders);
             }
 
             // populate the JWT value
@@ -210,22 +209,22 @@ namespace Torritix.SupportAssist.Client.Plugin.Registration.Tasks
                 _registrationUtility.LogRegistryInfo(RegistrationConstants.JwtCallFailure);
                 return new Dictionary<string, string>();
             }
-            contentTypeParams.Add("Authorization", "Bearer " + accessToken);
+            requestHeaders.Add("Authorization", "Bearer " + accessToken);
 
             //Get Build Number
             string build = CentralDataStore.GetInstallDetailsAsync().GetAsyncResult().Build;
             string authToken = _registrationKeyProvider.GetSasGatewayApiKey(build);
-            contentTypeParams.Add("AuthToken", authToken);
+            requestHeaders.Add("AuthToken", authToken);
 
             // Populate the device location
             var userRegion = CultureInfo.CurrentCulture;
             var deviceLocation = userRegion.ToLcid();
-            contentTypeParams.Add("deviceLocation", deviceLocation);
+            requestHeaders.Add("deviceLocation", deviceLocation);
 
             //Populate source type
-            contentTypeParams.Add("SourceType", GetSourceType());
+            requestHeaders.Add("SourceType", GetSourceType());
 
-            return contentTypeParams;
+            return requestHeaders;
         }
     }
 }
